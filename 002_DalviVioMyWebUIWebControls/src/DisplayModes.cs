@@ -1,0 +1,8 @@
+namespace DalviVio.My.Web.UI.WebControls
+{
+    public enum DisplayModes
+    {
+        Display,
+        Edit
+    }
+}

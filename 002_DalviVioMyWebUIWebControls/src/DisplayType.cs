@@ -1,0 +1,9 @@
+namespace DalviVio.My.Web.UI.WebControls
+{
+    public enum DisplayType
+    {
+        LinkButton,
+        Button,
+        ImageButton
+    }
+}

@@ -1,0 +1,11 @@
+namespace DalviVio.My.Web.UI.WebControls
+{
+    /// <summary>
+    /// Position of image preview
+    /// </summary>
+    public enum PreviewImagePosition
+    {
+        Top,
+        Bottom
+    }
+}

@@ -1,0 +1,37 @@
+namespace DalviVio.My.Web.UI.WebControls.Utils
+{
+    class IOUtils
+    {
+        #region Methods
+
+        public static FileSizeInfo FormatFileSize(double bytesLength)
+        {
+            FileSizeInfo fileSizeInfo = new FileSizeInfo();
+
+            if (bytesLength > 1000000000d)
+            {
+                fileSizeInfo.Size = (bytesLength / 1073741824d).ToString("#,#.##");
+                fileSizeInfo.Unit = Units.GB;
+            }
+            else if (bytesLength > 1000000d)
+            {
+                fileSizeInfo.Size = (bytesLength / 1048576d).ToString("#,#.##");
+                fileSizeInfo.Unit = Units.MB;
+            }
+            else if (bytesLength > 1000d)
+            {
+                fileSizeInfo.Size = (bytesLength / 1024d).ToString("#,#.##");
+                fileSizeInfo.Unit = Units.KB;
+            }
+            else if (bytesLength >= 0d)
+            {
+                fileSizeInfo.Size = (bytesLength).ToString("#,#.##");
+                fileSizeInfo.Unit = Units.Bytes;
+            }
+
+            return fileSizeInfo;
+        }
+
+        #endregion
+    }
+}
