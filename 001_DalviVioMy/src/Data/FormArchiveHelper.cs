@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using DalviVio.My.HtmlAgilityPack;
+using HtmlAgilityPack;
 
 namespace DalviVio.My.Data
 {

@@ -21,7 +21,7 @@ using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 using System.Xml;
 using DalviVio.My.Diagnostics;
-using DalviVio.My.Security;
+using DalviVio.My.Web.UI.WebControls.Security;
 using DalviVio.My.Web.UI.WebControls.Utils;
 
 namespace DalviVio.My.Web.UI.WebControls

@@ -111,6 +111,45 @@ namespace DalviVio.My.Web.UI.WebForms
             trace.TraceReturn();
         }
 
+        /// <summary>
+        /// Lists the fields and UserControls of the page once; the style backups are kept in the
+        /// page's own ViewState.
+        /// </summary>
+        public Fields(Page webpage, DataSet formData, string tableName)
+        {
+            classInstanceId = Guid.NewGuid().ToString("N");
+            classInstanceCreatedAt = DateTime.Now;
+            var trace = GetTrace("Fields", new List<KeyValuePair<string, object>>
+            {
+                new KeyValuePair<string, object>("webpage", webpage),
+                new KeyValuePair<string, object>("formData", formData),
+                new KeyValuePair<string, object>("tableName", tableName)
+            });
+            trace.TraceEnter();
+            this.webpage = webpage;
+            ListUserControlsInPage = new Dictionary<string, UserControl>();
+            AddUserControls(webpage);
+            var fieldList = new StringBuilder();
+            GetControlIdList(webpage, fieldList, string.Empty);
+            allFormFields = fieldList.ToString();
+            var viewState = typeof(Control).GetProperty("ViewState", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(webpage, null);
+            pageStateManager = new StateManager(false, viewState);
+            trace.TraceReturn();
+        }
+
+        // Register every UserControl of the page by its ID
+        private void AddUserControls(Control currentControl)
+        {
+            foreach (Control myControl in currentControl.Controls)
+            {
+                if (myControl is UserControl && !string.IsNullOrEmpty(myControl.ID))
+                {
+                    ListUserControlsInPage[myControl.ID] = (UserControl)myControl;
+                }
+                AddUserControls(myControl);
+            }
+        }
+
         // Create a list of all fields in the page
         private void GetControlIdList(Control currentControl, StringBuilder fieldList, string userControlId)
         {
