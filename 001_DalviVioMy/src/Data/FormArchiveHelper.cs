@@ -796,8 +796,7 @@ namespace DalviVio.My.Data
             fileRef.Name = downloadName;
             fileRef.Size = fileInfo.Length;
             fileRef.OriginalPath = fileInfo.FullName;
-            // This takes the last access time, not the last write time.
-            fileRef.DateLastModified = fileInfo.LastAccessTimeUtc;
+            fileRef.DateLastModified = fileInfo.LastWriteTimeUtc;
             fileRef.ContentType = mimeType;
             fileRef.Path = fileInfo.FullName;
             return fileRef;

@@ -240,8 +240,7 @@ namespace DalviVio.My.Data
             contextFileReference.Name = fileName;
             contextFileReference.Size = fileInfo.Length;
             contextFileReference.OriginalPath = fileInfo.FullName;
-            // This field is filled from the last access time, not the write time.
-            contextFileReference.DateLastModified = fileInfo.LastAccessTimeUtc;
+            contextFileReference.DateLastModified = fileInfo.LastWriteTimeUtc;
             contextFileReference.ContentType = contentType;
             contextFileReference.Path = fileInfo.FullName;
             return contextFileReference;

@@ -157,11 +157,10 @@ namespace DalviVio.My.Diagnostics
 
             var etc = DateTime.Now - classInstanceCreatedAt;
 
-            // etm and etc use TimeSpan.Milliseconds, the 0–999 component and not the total, so 2.5
-            // seconds traces as 500.
+            // etm and etc are whole milliseconds in total, so 2.5 seconds traces as 2500.
             var trace =
                 $"{{ \"dte\": \"{DateTime.UtcNow.ToString(Iso8601WithMsPattern)}\", \"cid\": \"{classInstanceId}\", \"mid\": \"{Id}\"," +
-                $" \"etm\": {etm.Milliseconds}, \"etc\": {etc.Milliseconds}, \"evt\": \"{eventType}\", \"met\": \"{methodName}\"";
+                $" \"etm\": {(long)etm.TotalMilliseconds}, \"etc\": {(long)etc.TotalMilliseconds}, \"evt\": \"{eventType}\", \"met\": \"{methodName}\"";
 
             // Arguments are traced only on Enter, so later events carry just the method id for
             // correlation.

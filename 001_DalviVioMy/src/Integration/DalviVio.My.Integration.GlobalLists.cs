@@ -446,7 +446,7 @@ namespace DalviVio.My.Integration
             // Build the filter statement, differ between two filter value operators and one filter value operators
             if (filterComparison == Data.ComparisonOperators.In || filterComparison == Data.ComparisonOperators.NotIn)
             {
-                filterStatement = string.Format(filterValue2Statement, "[" + ParseSpecialsChars(filterColumnName) + "]");
+                filterStatement = "[" + ParseSpecialsChars(filterColumnName) + "] " + string.Format(filterValue2Statement, filterValue1Text);
             }
             else if (filterComparison == Data.ComparisonOperators.Between)
             {

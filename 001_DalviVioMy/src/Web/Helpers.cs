@@ -131,9 +131,8 @@ namespace DalviVio.My.Web
                 HttpContent httpContent;
                 if (jsonContent != null)
                 {
-                    // Serializing a string produces a JSON string literal, so the text is quoted
-                    // and escaped. For example {"a":1} is sent as "{\"a\":1}", not as an object.
-                    var jsonContentSerialized = JsonConvert.SerializeObject(jsonContent);
+                    // The text is already JSON, so it is sent as it is: {"a":1} goes out as an object.
+                    var jsonContentSerialized = jsonContent;
                     httpContent = new StringContent(jsonContentSerialized, Encoding.UTF8, "application/json");
                 }
                 else
@@ -174,7 +173,7 @@ namespace DalviVio.My.Web
                 HttpContent httpContent;
                 if (jsonContent != null)
                 {
-                    var jsonContentSerialized = JsonConvert.SerializeObject(jsonContent);
+                    var jsonContentSerialized = jsonContent;
                     httpContent = new StringContent(jsonContentSerialized, Encoding.UTF8, "application/json");
                 }
                 else
@@ -212,7 +211,7 @@ namespace DalviVio.My.Web
                 HttpContent httpContent;
                 if (jsonContent != null)
                 {
-                    var jsonContentSerialized = JsonConvert.SerializeObject(jsonContent);
+                    var jsonContentSerialized = jsonContent;
                     httpContent = new StringContent(jsonContentSerialized, Encoding.UTF8, "application/json");
                 }
                 else
