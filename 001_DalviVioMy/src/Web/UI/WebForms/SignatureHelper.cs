@@ -417,8 +417,9 @@ namespace DalviVio.My.Web.UI.WebForms {
 
       var doc = new XmlDocument();
 
-      XmlElement data = doc.CreateElement(sigDoc.DocumentElement.Name);
-      data.InnerXml = sig.GetIdElement(sigDoc, sigDoc.DocumentElement.Name).InnerXml;
+      // The signed data is the signature's Object whose Id is the name of the signed root.
+      XmlElement data = doc.CreateElement(this.xmlDoc.DocumentElement.Name);
+      data.InnerXml = sig.GetIdElement(sigDoc, this.xmlDoc.DocumentElement.Name).InnerXml;
       doc.AppendChild(data);
 
       __wfgTraceMethod.TraceReturnValue(doc);
