@@ -157,41 +157,50 @@ namespace DalviVio.My.Integration
 
         #endregion
 
+        // Marked as a select method that is not the default one, so that a data source
+        // resolving "FetchList" by name in any letter case picks FetchList over these forms.
         [Obsolete("This method is obsolete and will be removed in future release. Use FetchList instead.")]
+        [DataObjectMethod(DataObjectMethodType.Select, false)]
         public DataTable fetchList(string listName, string columns, string language, bool convertAllColumnsToString)
         {
             return FetchList(listName, columns, language, convertAllColumnsToString);
         }
 
         [Obsolete("This method is obsolete and will be removed in future release. Use FetchList instead.")]
+        [DataObjectMethod(DataObjectMethodType.Select, false)]
         public DataTable fetchList(string listName, string columns, string language, string sortBy, bool sortAscending, bool convertAllColumnsToString)
         {
             return FetchList(listName, columns, language, sortBy, sortAscending, convertAllColumnsToString);
         }
 
         [Obsolete("This method is obsolete and will be removed in future release. Use FetchList instead.")]
+        [DataObjectMethod(DataObjectMethodType.Select, false)]
         public DataTable fetchList(string listName, string columns, string language, string filterColumnName, string filterComparison, string filterValue, bool convertAllColumnsToString)
         {
             return FetchList(listName, columns, language, filterColumnName, filterComparison, filterValue, convertAllColumnsToString);
         }
 
         [Obsolete("This method is obsolete and will be removed in future release. Use FetchList instead.")]
+        [DataObjectMethod(DataObjectMethodType.Select, false)]
         public DataTable fetchList(string listName, string columns, string language, string filterColumnName, string filterComparison, string filterValue1, string filterValue2, bool convertAllColumnsToString)
         {
             return FetchList(listName, columns, language, filterColumnName, filterComparison, filterValue1, filterValue2, convertAllColumnsToString);
         }
         [Obsolete("This method is obsolete and will be removed in future release. Use FetchList instead.")]
+        [DataObjectMethod(DataObjectMethodType.Select, false)]
         public DataTable fetchList(string listName, string columns, string language, string sortBy, bool sortAscending, string filterColumnName, string filterComparison, string filterValue, bool convertAllColumnsToString)
         {
             return FetchList(listName, columns, language, sortBy, sortAscending, filterColumnName, filterComparison, filterValue, convertAllColumnsToString);
         }
 
         [Obsolete("This method is obsolete and will be removed in future release. Use FetchList instead.")]
+        [DataObjectMethod(DataObjectMethodType.Select, false)]
         public DataTable fetchList(string listName, string columns, string language, string sortBy, bool sortAscending, string filterColumnName, string filterComparison, string filterValue1, string filterValue2, bool convertAllColumnsToString)
         {
             return FetchList(listName, columns, language, sortBy, sortAscending, filterColumnName, filterComparison, filterValue1, filterValue2, convertAllColumnsToString);
         }
         [Obsolete("This method is obsolete and will be removed in future release. Use FetchList instead.")]
+        [DataObjectMethod(DataObjectMethodType.Select, false)]
         public DataTable fetchList(string listName, string columns, string language, string inlineSort, string inlineFilter, bool convertAllColumnsToString)
         {
             return FetchList(listName, columns, language, inlineSort, inlineFilter, convertAllColumnsToString);
