@@ -1,5 +1,3 @@
-using System.Resources;
-
 namespace DalviVio.My.Globalization
 {
     /// <summary>
@@ -8,11 +6,5 @@ namespace DalviVio.My.Globalization
     /// </summary>
     internal class Resource
     {
-        private static ResourceManager resourceManager;
-
-        internal static ResourceManager ResourceManager
-        {
-            get { return resourceManager ?? (resourceManager = new ResourceManager(typeof(Resource))); }
-        }
     }
 }
