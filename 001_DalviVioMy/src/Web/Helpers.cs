@@ -1,4 +1,3 @@
-using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
@@ -132,8 +131,7 @@ namespace DalviVio.My.Web
                 if (jsonContent != null)
                 {
                     // The text is already JSON, so it is sent as it is: {"a":1} goes out as an object.
-                    var jsonContentSerialized = jsonContent;
-                    httpContent = new StringContent(jsonContentSerialized, Encoding.UTF8, "application/json");
+                    httpContent = new StringContent(jsonContent, Encoding.UTF8, "application/json");
                 }
                 else
                     httpContent = null;
@@ -173,8 +171,7 @@ namespace DalviVio.My.Web
                 HttpContent httpContent;
                 if (jsonContent != null)
                 {
-                    var jsonContentSerialized = jsonContent;
-                    httpContent = new StringContent(jsonContentSerialized, Encoding.UTF8, "application/json");
+                    httpContent = new StringContent(jsonContent, Encoding.UTF8, "application/json");
                 }
                 else
                     httpContent = null;
@@ -211,8 +208,7 @@ namespace DalviVio.My.Web
                 HttpContent httpContent;
                 if (jsonContent != null)
                 {
-                    var jsonContentSerialized = jsonContent;
-                    httpContent = new StringContent(jsonContentSerialized, Encoding.UTF8, "application/json");
+                    httpContent = new StringContent(jsonContent, Encoding.UTF8, "application/json");
                 }
                 else
                     httpContent = null;

@@ -128,26 +128,12 @@ namespace DalviVio.My.Web.UI.WebForms
             trace.TraceEnter();
             this.webpage = webpage;
             ListUserControlsInPage = new Dictionary<string, UserControl>();
-            AddUserControls(webpage);
             var fieldList = new StringBuilder();
             GetControlIdList(webpage, fieldList, string.Empty);
             allFormFields = fieldList.ToString();
             var viewState = typeof(Control).GetProperty("ViewState", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(webpage, null);
             pageStateManager = new StateManager(false, viewState);
             trace.TraceReturn();
-        }
-
-        // Register every UserControl of the page by its ID
-        private void AddUserControls(Control currentControl)
-        {
-            foreach (Control myControl in currentControl.Controls)
-            {
-                if (myControl is UserControl && !string.IsNullOrEmpty(myControl.ID))
-                {
-                    ListUserControlsInPage[myControl.ID] = (UserControl)myControl;
-                }
-                AddUserControls(myControl);
-            }
         }
 
         // Create a list of all fields in the page
@@ -192,6 +178,7 @@ namespace DalviVio.My.Web.UI.WebForms
                             trace.TraceThrow(ex);
                             throw ex;
                         }
+                        ListUserControlsInPage[myControl.ID] = (UserControl)myControl;
                         GetControlIdList(myControl, fieldList, myControl.ID);
                     }
                     else

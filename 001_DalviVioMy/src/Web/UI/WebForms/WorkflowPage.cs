@@ -46,10 +46,11 @@ namespace DalviVio.My.Web.UI.WebForms
         {
             get
             {
-                if (formData == null && !string.IsNullOrEmpty(GetPostedPath(InstancePathField)))
+                string instancePath = formData == null ? GetPostedPath(InstancePathField) : null;
+                if (!string.IsNullOrEmpty(instancePath))
                 {
                     formData = new DataSet();
-                    formData.ReadXml(GetPostedPath(InstancePathField));
+                    formData.ReadXml(instancePath);
                 }
 
                 return formData;
