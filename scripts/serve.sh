@@ -6,7 +6,9 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 top=$(pwd)
 run=/tmp/dalviviomy-host
-mkdir -p "$run" "$run/storage"
+# The workflow server keeps its storage in the web app's application data path (Web.config).
+storage="$top/example/web/App_Data"
+mkdir -p "$run" "$storage"
 
 bash scripts/setup.sh
 PGPASSWORD=dalviviomy psql -q -v ON_ERROR_STOP=1 -h localhost -U dalviviomy -d dalviviomy -f example/data.sql
@@ -32,6 +34,8 @@ http {
     listen 127.0.0.1:8080;
     root $top/example/web;
     index Default.aspx;
+    # The storage is never served, as under IIS.
+    location ~* ^/app_data/ { return 404; }
     location / {
       fastcgi_pass 127.0.0.1:9000;
       include /etc/nginx/fastcgi_params;
@@ -45,7 +49,7 @@ CONF
 MONO_IOMAP=all setsid fastcgi-mono-server4 --applications=/:"$top/example/web" --socket=tcp:127.0.0.1:9000 \
   >"$run/fastcgi.log" 2>&1 < /dev/null & echo $! > "$run/fastcgi.pid"
 nginx -c "$run/nginx.conf"
-setsid mono stubs/bin/WorkflowServer.exe http://127.0.0.1:8080/Default.aspx 8081 "$run/storage" \
+setsid mono stubs/bin/WorkflowServer.exe http://127.0.0.1:8080/Default.aspx 8081 "$storage" \
   >"$run/stub.log" 2>&1 < /dev/null & echo $! > "$run/stub.pid"
 
 for i in $(seq 120); do

@@ -163,10 +163,10 @@ namespace DalviVio.My.Web.UI.WebControls
                 {
                     if (this.allGridViewsInPage == null)
                     {
-                        GridView gridViewControl = null;
                         this.allGridViewsInPage = new Dictionary<string, GridView>();
                         foreach (DataTable dataTable in this.FormData.Tables)
                         {
+                            GridView gridViewControl = null;
                             if (dataTable.TableName != "Table1")
                             {
                                 if (!dataTable.TableName.Contains("."))
@@ -1311,11 +1311,12 @@ namespace DalviVio.My.Web.UI.WebControls
                         PropertyInfo propertyInfoValue = this.contextParameter.GetProperty("Value");
                         MethodInfo propertyInfoValueGetMethodInfo = propertyInfoValue.GetGetMethod();
                         object objectValue = propertyInfoValueGetMethodInfo.Invoke(contextParameter, new object[] { });
+                        bool isFileReference = objectValue != null && objectValue.GetType() == this.contextFileRef;
 
                         PropertyInfo OriginalPathPropertyInfo = this.contextFileRef.GetProperty("OriginalPath");
                         MethodInfo OriginalPathMethodGetPropertyInfo = OriginalPathPropertyInfo.GetGetMethod();
-                        string originalPath = (string)OriginalPathMethodGetPropertyInfo.Invoke(objectValue, new object[] { });
-                        if (objectValue.GetType() == this.contextFileRef && !string.IsNullOrEmpty(originalPath))
+                        string originalPath = isFileReference ? (string)OriginalPathMethodGetPropertyInfo.Invoke(objectValue, new object[] { }) : null;
+                        if (isFileReference && !string.IsNullOrEmpty(originalPath))
                         {
                             // Add entry in context dataset
                             if (!this.FormData.Tables["Table1"].Columns.Contains(this.contextEntryID))
@@ -1402,6 +1403,7 @@ namespace DalviVio.My.Web.UI.WebControls
                         this.workflowPageStoragePath = CryptographyHelper.Decode(workflowPageStoragePath, ConfigurationManager.AppSettings.Get("ApplicationSecurityEncryptionKey"));
                         this.workflowPageStoragePath = this.GetApplicationDataPath() + this.workflowPageStoragePath.Replace("/", "\\");
                     }
+                    this.workflowPageStoragePath = this.GetPathInApplicationData(this.workflowPageStoragePath);
                 }
                 if (!string.IsNullOrEmpty(this.workflowPageStoragePath) && Directory.Exists(this.workflowPageStoragePath + "\\" + WorkflowFileUpload.PATH_PATTERN_UPLOAD + "\\" + this.ID))
                 {
@@ -1427,21 +1429,22 @@ namespace DalviVio.My.Web.UI.WebControls
                             contextParameters = Activator.CreateInstance(this.contextParameters, new object[] { File.ReadAllText(this.workflowPageStoragePath + "\\context.xml") });
                         }
                         MethodInfo containsMethodInfo = this.contextParameters.GetMethod("Contains");
-                        if (contextParameters != null && (bool)containsMethodInfo.Invoke(contextParameters, new object[] { this.ID }))
+                        if (contextParameters != null && (bool)containsMethodInfo.Invoke(contextParameters, new object[] { this.contextEntryID }))
                         {
                             MethodInfo itemPropertyGetMethodInfo = this.contextParameters.GetMethod("get_Item", new Type[] { typeof(string) });
-                            object contextParameter = itemPropertyGetMethodInfo.Invoke(contextParameters, new object[] { this.ID });
+                            object contextParameter = itemPropertyGetMethodInfo.Invoke(contextParameters, new object[] { this.contextEntryID });
                             PropertyInfo propertyInfoValue = this.contextParameter.GetProperty("Value");
                             MethodInfo propertyInfoValueGetMethodInfo = propertyInfoValue.GetGetMethod();
                             object objectValue = propertyInfoValueGetMethodInfo.Invoke(contextParameter, new object[] { });
+                            bool isFileReference = objectValue != null && objectValue.GetType() == this.contextFileRef;
 
                             PropertyInfo OriginalPathPropertyInfo = this.contextFileRef.GetProperty("OriginalPath");
                             MethodInfo OriginalPathMethodGetPropertyInfo = OriginalPathPropertyInfo.GetGetMethod();
-                            string originalPath = (string)OriginalPathMethodGetPropertyInfo.Invoke(objectValue, new object[] { });
+                            string originalPath = isFileReference ? (string)OriginalPathMethodGetPropertyInfo.Invoke(objectValue, new object[] { }) : null;
                             PropertyInfo PathPropertyInfo = this.contextFileRef.GetProperty("Path");
                             MethodInfo PathMethodGetPropertyInfo = PathPropertyInfo.GetGetMethod();
-                            string path = (string)PathMethodGetPropertyInfo.Invoke(objectValue, new object[] { });
-                            if (objectValue.GetType() == this.contextFileRef && !string.IsNullOrEmpty(originalPath) && new FileInfo(path).Length > 0)
+                            string path = isFileReference ? (string)PathMethodGetPropertyInfo.Invoke(objectValue, new object[] { }) : null;
+                            if (isFileReference && !string.IsNullOrEmpty(originalPath) && File.Exists(path) && new FileInfo(path).Length > 0)
                             {
                                 previousFile = new FileInfo(originalPath);
                                 isTheCurrentFileTheSameAsTheOldOne = currentFile.Name == previousFile.Name;
@@ -1555,6 +1558,7 @@ namespace DalviVio.My.Web.UI.WebControls
                                 wfgenInstancePath = CryptographyHelper.Decode(wfgenInstancePath, ConfigurationManager.AppSettings.Get("ApplicationSecurityEncryptionKey"));
                                 wfgenInstancePath = this.GetApplicationDataPath() + wfgenInstancePath.Replace("/", "\\");
                             }
+                            wfgenInstancePath = this.GetPathInApplicationData(wfgenInstancePath);
                             stateBag = new StateBag(fileName, displayMode, wfgenInstancePath, fileSizeInfo, this.stateBag.ReadOnly);
                         }
                         else
@@ -1624,14 +1628,15 @@ namespace DalviVio.My.Web.UI.WebControls
                     PropertyInfo propertyInfoValue = this.contextParameter.GetProperty("Value");
                     MethodInfo propertyInfoValueGetMethodInfo = propertyInfoValue.GetGetMethod();
                     object objectValue = propertyInfoValueGetMethodInfo.Invoke(contextParameter, new object[] { });
+                    bool isFileReference = objectValue != null && objectValue.GetType() == this.contextFileRef;
 
                     PropertyInfo OriginalPathPropertyInfo = this.contextFileRef.GetProperty("OriginalPath");
                     MethodInfo OriginalPathMethodGetPropertyInfo = OriginalPathPropertyInfo.GetGetMethod();
-                    string originalPath = (string)OriginalPathMethodGetPropertyInfo.Invoke(objectValue, new object[] { });
+                    string originalPath = isFileReference ? (string)OriginalPathMethodGetPropertyInfo.Invoke(objectValue, new object[] { }) : null;
                     PropertyInfo PathPropertyInfo = this.contextFileRef.GetProperty("Path");
                     MethodInfo PathMethodGetPropertyInfo = PathPropertyInfo.GetGetMethod();
-                    string path = (string)PathMethodGetPropertyInfo.Invoke(objectValue, new object[] { });
-                    if (objectValue.GetType() == this.contextFileRef && !string.IsNullOrEmpty(originalPath) && new FileInfo(path).Length > 0)
+                    string path = isFileReference ? (string)PathMethodGetPropertyInfo.Invoke(objectValue, new object[] { }) : null;
+                    if (isFileReference && !string.IsNullOrEmpty(originalPath) && File.Exists(path) && new FileInfo(path).Length > 0)
                     {
                         fileName = new FileInfo(originalPath).Name;
                         fileSizeInfo = IOUtils.FormatFileSize(Convert.ToDouble(new FileInfo(path).Length));
@@ -1659,6 +1664,7 @@ namespace DalviVio.My.Web.UI.WebControls
                     wfgenInstancePath = CryptographyHelper.Decode(wfgenInstancePath, ConfigurationManager.AppSettings.Get("ApplicationSecurityEncryptionKey"));
                     wfgenInstancePath = this.GetApplicationDataPath() + wfgenInstancePath.Replace("/", "\\");
                 }
+                wfgenInstancePath = this.GetPathInApplicationData(wfgenInstancePath);
                 stateBag = new StateBag(fileName, displayMode, wfgenInstancePath, fileSizeInfo, this.ReadOnly);
             }
             else
@@ -2375,6 +2381,19 @@ namespace DalviVio.My.Web.UI.WebControls
                     return applicationDataPath;
                 }
             }
+        }
+
+        /// <summary>
+        /// Keep a posted path inside the application data path, where the workflow server keeps its storage
+        /// </summary>
+        private string GetPathInApplicationData(string path)
+        {
+            string applicationDataPath = Path.GetFullPath(this.GetApplicationDataPath().Replace('\\', Path.DirectorySeparatorChar)).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            if (!Path.GetFullPath(path.Replace('\\', Path.DirectorySeparatorChar)).StartsWith(applicationDataPath, StringComparison.OrdinalIgnoreCase))
+            {
+                throw new UnauthorizedAccessException("WorkflowFileUpload can't use a path outside the application data path.");
+            }
+            return path;
         }
         #endregion
 

@@ -18,29 +18,43 @@ namespace DalviVio.My.Tests
     {
         private const string FormUrl = "http://127.0.0.1:8080/Default.aspx";
         private const string Browser = "Mozilla/5.0 (X11; Linux x86_64) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/120.0 Safari/537.36";
+        // The application data path of example/web (its Web.config), where the workflow server keeps its storage.
+        private static readonly string ApplicationData = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../example/web/App_Data"));
         private readonly HttpClient client = new HttpClient();
         private string storage;
         private string instancePath;
         private string page;
 
-        private string Launch(string language, string existingFile = null)
+        private string Launch(string language, string existingFile = null, string context = null)
         {
-            var paths = WorkflowServer.Launch(Path.Combine(Path.GetTempPath(), "dalviviomy-tests"), existingFile);
+            return page = Read(Send(ApplicationData, language, existingFile, context));
+        }
+
+        /// <summary>
+        /// Launches the form on a storage folder made under root, with its own context XML if given.
+        /// </summary>
+        private HttpResponseMessage Send(string root, string language, string existingFile = null, string context = null)
+        {
+            var paths = WorkflowServer.Launch(root, existingFile);
             storage = paths[0];
             instancePath = paths[1];
+            if (context != null)
+            {
+                File.WriteAllText(Path.Combine(storage, "context.xml"), context);
+            }
             var request = new HttpRequestMessage(HttpMethod.Post, FormUrl)
             {
                 Content = new FormUrlEncodedContent(new Dictionary<string, string> { { "WFGEN_STORAGE_PATH", storage }, { "WFGEN_INSTANCE_PATH", instancePath } })
             };
             request.Headers.Add("Accept-Language", language);
             request.Headers.Add("User-Agent", Browser);
-            return page = Read(client.SendAsync(request).Result);
+            return client.SendAsync(request).Result;
         }
 
         /// <summary>
         /// Posts the page's hidden fields back with the given fields, as a multipart form.
         /// </summary>
-        private string PostBack(Dictionary<string, string> fields, string fileName = null, byte[] file = null)
+        private string PostBack(Dictionary<string, string> fields, string fileName = null, byte[] file = null, HttpStatusCode status = HttpStatusCode.OK)
         {
             var content = new MultipartFormDataContent();
             foreach (Match hidden in Regex.Matches(page, "<input type=\"hidden\" name=\"([^\"]+)\" id=\"[^\"]+\" value=\"([^\"]*)\""))
@@ -60,13 +74,13 @@ namespace DalviVio.My.Tests
             }
             var request = new HttpRequestMessage(HttpMethod.Post, FormUrl) { Content = content };
             request.Headers.Add("User-Agent", Browser);
-            return page = Read(client.SendAsync(request).Result);
+            return page = Read(client.SendAsync(request).Result, status);
         }
 
-        private static string Read(HttpResponseMessage response)
+        private static string Read(HttpResponseMessage response, HttpStatusCode status = HttpStatusCode.OK)
         {
             var text = response.Content.ReadAsStringAsync().Result;
-            Assert.True(response.StatusCode == HttpStatusCode.OK, text);
+            Assert.True(response.StatusCode == status, text);
             return text;
         }
 
@@ -131,6 +145,29 @@ namespace DalviVio.My.Tests
             Assert.DoesNotContain(">report.pdf</a>", page);
             Assert.False(File.Exists(Path.Combine(storage, "upload", "ATTACHMENT", "report.pdf")));
             Assert.Equal("DELETE", FormDataValue("ATTACHMENT"));
+        }
+
+        [Fact]
+        public void ContextEntryOfTheControlThatIsNoFileLeavesTheControlEmpty()
+        {
+            Launch("en-US", context: TestFiles.Context(TestFiles.Parameter("ATTACHMENT", "TEXT", "IN", "<textValue>report.pdf</textValue>")));
+            Assert.Contains("name=\"ATTACHMENT$FileUpload\"", page);
+            Assert.DoesNotContain(">report.pdf</a>", page);
+
+            PostBack(new Dictionary<string, string>());
+            Assert.Contains("name=\"ATTACHMENT$FileUpload\"", page);
+        }
+
+        [Fact]
+        public void StorageOutsideTheApplicationDataPathIsRefused()
+        {
+            var outside = Path.Combine(Path.GetTempPath(), "dalviviomy-tests");
+            Assert.Contains("The posted WFGEN_INSTANCE_PATH is outside the application data path.", Read(Send(outside, "en-US"), HttpStatusCode.InternalServerError));
+
+            Launch("en-US");
+            var elsewhere = WorkflowServer.Launch(outside, null);
+            PostBack(new Dictionary<string, string> { { "WFGEN_STORAGE_PATH", elsewhere[0] } }, status: HttpStatusCode.InternalServerError);
+            Assert.Contains("WorkflowFileUpload can&#39;t use a path outside the application data path.", page);
         }
 
         [Fact]

@@ -8,24 +8,24 @@ namespace DalviVio.My.Web.UI.WebControls.Utils
         {
             FileSizeInfo fileSizeInfo = new FileSizeInfo();
 
-            if (bytesLength > 1000000000d)
+            if (bytesLength >= 1073741824d)
             {
                 fileSizeInfo.Size = (bytesLength / 1073741824d).ToString("#,#.##");
                 fileSizeInfo.Unit = Units.GB;
             }
-            else if (bytesLength > 1000000d)
+            else if (bytesLength >= 1048576d)
             {
                 fileSizeInfo.Size = (bytesLength / 1048576d).ToString("#,#.##");
                 fileSizeInfo.Unit = Units.MB;
             }
-            else if (bytesLength > 1000d)
+            else if (bytesLength >= 1024d)
             {
                 fileSizeInfo.Size = (bytesLength / 1024d).ToString("#,#.##");
                 fileSizeInfo.Unit = Units.KB;
             }
             else if (bytesLength >= 0d)
             {
-                fileSizeInfo.Size = (bytesLength).ToString("#,#.##");
+                fileSizeInfo.Size = (bytesLength).ToString("#,0.##");
                 fileSizeInfo.Unit = Units.Bytes;
             }
 

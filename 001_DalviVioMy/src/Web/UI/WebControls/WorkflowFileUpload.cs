@@ -449,16 +449,17 @@ namespace DalviVio.My.Web.UI.WebControls
                     PropertyInfo valueProperty = contextParameter.GetProperty("Value");
                     MethodInfo valueGetMethod = valueProperty.GetGetMethod();
                     var wfgContextItemValueValue = valueGetMethod.Invoke(wfgContextItemValue, new object[] { });
+                    var isFileRef = wfgContextItemValueValue != null && wfgContextItemValueValue.GetType() == contextFileRef;
 
                     PropertyInfo nameProperty = contextFileRef.GetProperty("Name");
                     MethodInfo nameGetMethod = nameProperty.GetGetMethod();
-                    string fileRefName = (string)nameGetMethod.Invoke(wfgContextItemValueValue, new object[] { });
+                    string fileRefName = isFileRef ? (string)nameGetMethod.Invoke(wfgContextItemValueValue, new object[] { }) : null;
 
                     PropertyInfo pathProperty = contextFileRef.GetProperty("Path");
                     MethodInfo pathGetMethod = pathProperty.GetGetMethod();
-                    string path = (string)pathGetMethod.Invoke(wfgContextItemValueValue, new object[] { });
+                    string path = isFileRef ? (string)pathGetMethod.Invoke(wfgContextItemValueValue, new object[] { }) : null;
 
-                    if (wfgContextItemValueValue.GetType() == contextFileRef && !string.IsNullOrEmpty(path) && File.Exists(path))
+                    if (isFileRef && !string.IsNullOrEmpty(path) && File.Exists(path))
                     {
                         if (string.IsNullOrEmpty(fileRefName))
                         {
@@ -494,6 +495,7 @@ namespace DalviVio.My.Web.UI.WebControls
                     wfgenInstancePath = CryptographyHelper.Decode(wfgenInstancePath, ConfigurationManager.AppSettings["ApplicationSecurityEncryptionKey"]);
                     wfgenInstancePath = GetApplicationDataPath() + wfgenInstancePath.Replace("/", "\\");
                 }
+                wfgenInstancePath = GetPathInApplicationData(wfgenInstancePath);
                 stateBag = new StateBag(fileName, displayMode, wfgenInstancePath, fileSizeInfo, ReadOnly);
             }
             else
@@ -1759,12 +1761,13 @@ namespace DalviVio.My.Web.UI.WebControls
                 PropertyInfo valueProperty = contextParameter.GetProperty("Value");
                 MethodInfo valueGetMethod = valueProperty.GetGetMethod();
                 var wfgContextItemValueValue = valueGetMethod.Invoke(wfgContextItemValue, new object[] { });
+                var isFileRef = wfgContextItemValueValue != null && wfgContextItemValueValue.GetType() == contextFileRef;
 
                 PropertyInfo pathProperty = contextFileRef.GetProperty("OriginalPath");
                 MethodInfo pathGetMethod = pathProperty.GetGetMethod();
-                string fileRefOriginalPath = (string)pathGetMethod.Invoke(wfgContextItemValueValue, new object[] { });
+                string fileRefOriginalPath = isFileRef ? (string)pathGetMethod.Invoke(wfgContextItemValueValue, new object[] { }) : null;
 
-                if (wfgContextItemValueValue.GetType() != contextFileRef || string.IsNullOrEmpty(fileRefOriginalPath))
+                if (!isFileRef || string.IsNullOrEmpty(fileRefOriginalPath))
                 {
                     traceMethod.TraceReturn("thisContextFileRef.GetType() is not equal to contextFileRef or thisOriginalPath is null or empty");
                     return;
@@ -2013,6 +2016,29 @@ namespace DalviVio.My.Web.UI.WebControls
             return storagePath;
         }
 
+        /// <summary>
+        /// Keeps a posted path inside the application data path, where the workflow server keeps its storage.
+        /// </summary>
+        private string GetPathInApplicationData(string path)
+        {
+            var traceMethod = GetTrace("GetPathInApplicationData", new List<KeyValuePair<string, object>>
+            {
+                new KeyValuePair<string, object>("path", path)
+            });
+            traceMethod.TraceEnter();
+
+            string applicationDataPath = Path.GetFullPath(GetApplicationDataPath().Replace('\\', Path.DirectorySeparatorChar)).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            if (!Path.GetFullPath(path.Replace('\\', Path.DirectorySeparatorChar)).StartsWith(applicationDataPath, StringComparison.OrdinalIgnoreCase))
+            {
+                var exception = new UnauthorizedAccessException("WorkflowFileUpload can't use a path outside the application data path.");
+                traceMethod.TraceThrow(exception);
+                throw exception;
+            }
+
+            traceMethod.TraceReturnValue(path);
+            return path;
+        }
+
         private string GetLabel(string resourceKey, string defaultValue)
         {
             var traceMethod = GetTrace("GetLabel");
@@ -2100,6 +2126,7 @@ namespace DalviVio.My.Web.UI.WebControls
                     workflowPageStoragePath = CryptographyHelper.Decode(workflowPageStoragePath, ConfigurationManager.AppSettings["ApplicationSecurityEncryptionKey"]);
                     workflowPageStoragePath = GetApplicationDataPath() + workflowPageStoragePath.Replace("/", "\\");
                 }
+                workflowPageStoragePath = GetPathInApplicationData(workflowPageStoragePath);
             }
 
             if (string.IsNullOrEmpty(workflowPageStoragePath))
@@ -2141,24 +2168,25 @@ namespace DalviVio.My.Web.UI.WebControls
                 wfgContext = Activator.CreateInstance(contextParameters, new object[] { File.ReadAllText(workflowPageStoragePath + "\\context.xml") });
             }
             var wfgContextContains = contextParameters.GetMethod("Contains");
-            if (wfgContext != null && (bool)wfgContextContains.Invoke(wfgContext, new object[] { ID }))
+            if (wfgContext != null && (bool)wfgContextContains.Invoke(wfgContext, new object[] { contextEntryId }))
             {
                 var itemGetMethod = contextParameters.GetMethod("get_Item", new[] { typeof(string) });
-                var wfgContextItemValue = itemGetMethod.Invoke(wfgContext, new object[] { ID });
+                var wfgContextItemValue = itemGetMethod.Invoke(wfgContext, new object[] { contextEntryId });
 
                 PropertyInfo valueProperty = contextParameter.GetProperty("Value");
                 MethodInfo valueGetMethod = valueProperty.GetGetMethod();
                 var wfgContextItemValueValue = valueGetMethod.Invoke(wfgContextItemValue, new object[] { });
+                var isFileRef = wfgContextItemValueValue != null && wfgContextItemValueValue.GetType() == contextFileRef;
 
                 PropertyInfo originalPathProperty = contextFileRef.GetProperty("OriginalPath");
                 MethodInfo originalPathGetMethod = originalPathProperty.GetGetMethod();
-                var fileRefOriginalPath = (string)originalPathGetMethod.Invoke(wfgContextItemValueValue, new object[] { });
+                var fileRefOriginalPath = isFileRef ? (string)originalPathGetMethod.Invoke(wfgContextItemValueValue, new object[] { }) : null;
 
                 PropertyInfo pathProperty = contextFileRef.GetProperty("Path");
                 MethodInfo pathGetMethod = pathProperty.GetGetMethod();
-                var fileRefPath = (string)pathGetMethod.Invoke(wfgContextItemValueValue, new object[] { });
+                var fileRefPath = isFileRef ? (string)pathGetMethod.Invoke(wfgContextItemValueValue, new object[] { }) : null;
 
-                if (wfgContextItemValueValue.GetType() == contextFileRef && !string.IsNullOrEmpty(fileRefOriginalPath) && new FileInfo(fileRefPath).Length > 0)
+                if (isFileRef && !string.IsNullOrEmpty(fileRefOriginalPath) && File.Exists(fileRefPath) && new FileInfo(fileRefPath).Length > 0)
                 {
                     fileRefAsFileInfo = new FileInfo(fileRefOriginalPath);
                     isLatestFileUploadedTheContextFileRef = latestFileUploaded.Name == fileRefAsFileInfo.Name;
@@ -2271,6 +2299,7 @@ namespace DalviVio.My.Web.UI.WebControls
                     wfgenInstancePath = CryptographyHelper.Decode(wfgenInstancePath, ConfigurationManager.AppSettings["ApplicationSecurityEncryptionKey"]);
                     wfgenInstancePath = GetApplicationDataPath() + wfgenInstancePath.Replace("/", "\\");
                 }
+                wfgenInstancePath = GetPathInApplicationData(wfgenInstancePath);
                 stateBag = new StateBag(fileName, displayMode, wfgenInstancePath, fileSizeInfo, stateBag.ReadOnly);
             }
             else
@@ -2391,10 +2420,10 @@ namespace DalviVio.My.Web.UI.WebControls
                         return allGridViewsInPage;
                     }
 
-                    GridView gridView = null;
                     allGridViewsInPage = new Dictionary<string, GridView>();
                     foreach (DataTable dataTable in FormData.Tables)
                     {
+                        GridView gridView = null;
                         if (dataTable.TableName == "Table1") continue;
                         if (!dataTable.TableName.Contains("."))
                         {

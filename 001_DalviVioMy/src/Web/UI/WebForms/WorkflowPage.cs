@@ -1,6 +1,7 @@
 using System;
 using System.Configuration;
 using System.Data;
+using System.IO;
 using System.Web.UI;
 using DalviVio.My.Web.UI.WebControls.Security;
 
@@ -66,23 +67,35 @@ namespace DalviVio.My.Web.UI.WebForms
 
         /// <summary>
         /// A posted path; in secure mode it is encoded and relative to the application data path.
+        /// The workflow server keeps its storage in the application data path: a path outside it is
+        /// refused.
         /// </summary>
         private string GetPostedPath(string field)
         {
             string path = Request.Form[field];
-            if (string.IsNullOrEmpty(path) || ConfigurationManager.AppSettings["ApplicationSecurityEnableWebAppsSecureMode"] != "Y")
+            if (string.IsNullOrEmpty(path))
             {
                 return path;
             }
 
-            path = CryptographyHelper.Decode(path, ConfigurationManager.AppSettings.Get("ApplicationSecurityEncryptionKey"));
             string applicationDataPath = ConfigurationManager.AppSettings["ApplicationDataPath"];
             if (string.IsNullOrEmpty(applicationDataPath) || applicationDataPath.StartsWith("/"))
             {
                 applicationDataPath = Server.MapPath(string.IsNullOrEmpty(applicationDataPath) ? "~/App_Data" : applicationDataPath);
             }
 
-            return applicationDataPath + path.Replace("/", "\\");
+            if (ConfigurationManager.AppSettings["ApplicationSecurityEnableWebAppsSecureMode"] == "Y")
+            {
+                path = applicationDataPath + CryptographyHelper.Decode(path, ConfigurationManager.AppSettings.Get("ApplicationSecurityEncryptionKey")).Replace("/", "\\");
+            }
+
+            string root = Path.GetFullPath(applicationDataPath.Replace('\\', Path.DirectorySeparatorChar)).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            if (!Path.GetFullPath(path.Replace('\\', Path.DirectorySeparatorChar)).StartsWith(root, StringComparison.OrdinalIgnoreCase))
+            {
+                throw new UnauthorizedAccessException("The posted " + field + " is outside the application data path.");
+            }
+
+            return path;
         }
     }
 }
