@@ -70,6 +70,12 @@ namespace DalviVio.My.Tests
             context.Save(xmlPath);
             Assert.Equal("changed", new ContextParameters(File.ReadAllText(xmlPath))["TEXT1"].Value);
 
+            // A date held as text counts as a value and is saved as a date.
+            context["DATE1"].Value = "2024-03-11T12:00:00Z";
+            Assert.True(context["DATE1"].HasValue);
+            context.Update("DATE1");
+            Assert.Equal(new DateTime(2024, 3, 11, 12, 0, 0, DateTimeKind.Utc), ((DateTime)new ContextParameters(context.GetXml())["DATE1"].Value).ToUniversalTime());
+
             var jsonContext = new ContextParameters(context.GetJson());
             jsonContext["NUM1"].Value = 3.0;
             jsonContext.Update();

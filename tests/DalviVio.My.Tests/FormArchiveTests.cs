@@ -11,6 +11,9 @@ namespace DalviVio.My.Tests
 <div class=""Section"" id=""SECTION1""><div class=""SectionHeader"">One</div>
 <table><tr><td><input type=""text"" id=""TEXT1"" name=""TEXT1"" /></td></tr></table>
 <table><tr><td><input type=""file"" id=""FILE1"" name=""FILE1"" title=""File"" class=""FieldValueInput"" /></td></tr></table>
+<table id=""CHOICE""><tr><td><input type=""radio"" name=""CHOICE"" value=""A"" /><input type=""radio"" name=""CHOICE"" value=""B"" /></td></tr></table>
+<table id=""CHOICE2""><tr><td><input type=""radio"" name=""CHOICE2"" value=""X"" checked=""checked"" /></td></tr></table>
+<input id=""NOTE"" name=""NOTE"" />
 </div>
 <div class=""Section"" id=""SECTION2""><table><tr><td><input type=""text"" id=""OTHER"" name=""OTHER"" /></td></tr></table></div>
 <div class=""ButtonSet""><input type=""submit"" id=""SUBMIT"" value=""Submit"" /></div>
@@ -20,6 +23,7 @@ namespace DalviVio.My.Tests
         {
             return new ContextParameters(TestFiles.Context(
                 TestFiles.Parameter("TEXT1", "TEXT", "OUT", "<textValue>hello &amp; bye</textValue>"),
+                TestFiles.Parameter("CHOICE", "TEXT", "OUT", "<textValue>B</textValue>"),
                 TestFiles.Parameter("FILE1", "FILE", "OUT", TestFiles.File(filePath))));
         }
 
@@ -56,6 +60,9 @@ namespace DalviVio.My.Tests
             Assert.DoesNotContain("SECTION2", archive);
             Assert.DoesNotContain("ButtonSet", archive);
             Assert.Contains(@"class=""Section SectionInactive""", archive);
+            Assert.Contains(@"name=""CHOICE"" value=""B"" checked=""true""", archive);
+            Assert.Contains(@"name=""CHOICE2"" value=""X"" checked=""checked"" tabindex=""-1""", archive);
+            Assert.Contains(@"id=""NOTE"" name=""NOTE"" tabindex=""-1"" readonly=""readonly""", archive);
             Assert.DoesNotContain(@"type=""file""", archive);
             Assert.Contains(@"<a class=""Link"" href=""http://portal/wfgen?QUERY=DOWNLOAD&amp;ID_PROCESS_INST=7&amp;ID_ACTIVITY_INST=8&amp;PARAM_NAME=FILE1&amp;ATTACHMENT=N"" target=""_blank"">a.txt</a><span class=""Link""> (3 Octets)</span>", archive);
         }
@@ -75,6 +82,27 @@ namespace DalviVio.My.Tests
             Assert.Contains(@"<span id=""TEXT1"">hello &amp; bye</span>", archive);
             Assert.Contains("(3 Bytes)", archive);
             Assert.Contains(">old<", File.ReadAllText(archivePath));
+        }
+
+        [Fact]
+        public void CurrentPartOfAFormWithoutSectionsIsAddedToTheRequestArchive()
+        {
+            var folder = TestFiles.NewFolder();
+            var htmlPath = Path.Combine(folder, "form.htm");
+            File.WriteAllText(htmlPath, @"<html><body><form><div id=""PART2""><table><tr><td><input id=""TEXT1"" name=""TEXT1"" /></td></tr></table></div></form></body></html>");
+            var archivePath = Path.Combine(folder, "archive.htm");
+            File.WriteAllText(archivePath, @"<html><body><span id=""OLD"">kept</span></body></html>");
+            var requestContext = new ContextParameters(TestFiles.Context(
+                TestFiles.Parameter("FORM_HTML", "FILE", "IN", TestFiles.File(htmlPath, "form.htm")),
+                TestFiles.Parameter("FORM_ARCHIVE", "FILE", "IN", TestFiles.File(archivePath, "form_archive.htm"))));
+            var actionContext = ArchiveContext(null);
+
+            FormArchiveHelper.UpdateFormArchive(7, 8, requestContext, actionContext, FilteredContext(TestFiles.TextFile(folder)),
+                new LinkedList<string>(new[] { "TEXT1" }), "en-US", "http://portal/wfgen", folder);
+
+            var archive = SavedArchive(actionContext, folder);
+            Assert.Contains(@"<span id=""OLD"">kept</span>", archive);
+            Assert.Contains(@"<div id=""PART2""><table><tr><td><input id=""TEXT1"" name=""TEXT1"" value=""hello & bye"" readonly=""readonly"" tabindex=""-1""", archive);
         }
 
         [Fact]

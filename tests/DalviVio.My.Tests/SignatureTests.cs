@@ -18,24 +18,17 @@ namespace DalviVio.My.Tests
             return new SignatureHelper(Unsigned()).CreateNewXmlSignature(id);
         }
 
-        // Checking a signature takes the signatures out of the helper's document, so each check
-        // gets its own copy.
-        private static SignatureHelper Helper(XmlDocument document)
-        {
-            var copy = new XmlDocument();
-            copy.LoadXml(document.OuterXml);
-            return new SignatureHelper(copy);
-        }
-
         [Fact]
         public void NewSignatureIsValidByIdAndByIndex()
         {
             var signed = Signed("S1");
 
-            Assert.True(Helper(signed).IsXmlSignatureValid("S1"));
-            Assert.True(Helper(signed).IsXmlSignatureValid(0));
-            Assert.False(Helper(signed).IsXmlSignatureValid(1));
-            Assert.Null(Helper(signed).SelectSingleSignature("S2"));
+            Assert.True(new SignatureHelper(signed).IsXmlSignatureValid("S1"));
+            Assert.True(new SignatureHelper(signed).IsXmlSignatureValid(0));
+            Assert.False(new SignatureHelper(signed).IsXmlSignatureValid(1));
+            Assert.Null(new SignatureHelper(signed).SelectSingleSignature("S2"));
+            // Checking leaves the signature in the caller's document.
+            Assert.Equal(1, new SignatureHelper(signed).SelectSignatures().Count);
         }
 
         [Fact]
@@ -44,7 +37,7 @@ namespace DalviVio.My.Tests
             var signed = Signed("S1");
             signed.SelectSingleNode("/FormData/Amount").InnerText = "1000";
 
-            Assert.False(Helper(signed).IsXmlSignatureValid("S1"));
+            Assert.False(new SignatureHelper(signed).IsXmlSignatureValid("S1"));
         }
 
         [Fact]
@@ -63,11 +56,19 @@ namespace DalviVio.My.Tests
         {
             var first = Signed("S1");
 
-            var both = new SignatureHelper(Unsigned()).CreateNewXmlSignature("S2", Helper(first).SelectSignatures());
+            var both = new SignatureHelper(Unsigned()).CreateNewXmlSignature("S2", new SignatureHelper(first).SelectSignatures());
 
-            Assert.Equal(2, Helper(both).SelectSignatures().Count);
-            Assert.True(Helper(both).IsXmlSignatureValid("S2"));
-            Assert.True(Helper(both).IsXmlSignatureValid("S1"));
+            Assert.Equal(2, new SignatureHelper(both).SelectSignatures().Count);
+            Assert.True(new SignatureHelper(both).IsXmlSignatureValid("S2"));
+            Assert.True(new SignatureHelper(both).IsXmlSignatureValid("S1"));
+
+            var again = new SignatureHelper(first).CreateNewXmlSignature("S2", new SignatureHelper(first).SelectSignatures());
+            Assert.Equal(2, new SignatureHelper(again).SelectSignatures().Count);
+            Assert.True(new SignatureHelper(again).IsXmlSignatureValid("S2"));
+
+            var changed = Unsigned();
+            changed.SelectSingleNode("/FormData/Amount").InnerText = "1000";
+            Assert.Null(new SignatureHelper(changed).CreateNewXmlSignature("S2", new SignatureHelper(first).SelectSignatures()));
         }
     }
 }

@@ -46,6 +46,8 @@ namespace DalviVio.My.Tests
             Assert.Equal(new DateTime(2024, 1, 15, 10, 0, 0), Eastern.ToLocalTime(new DateTime(2024, 1, 15, 15, 0, 0, DateTimeKind.Utc)));
             Assert.Equal(new DateTime(2024, 7, 1, 16, 0, 0), Eastern.Convert(Paris, new DateTime(2024, 7, 1, 10, 0, 0)));
             Assert.Equal(new DateTime(2024, 1, 15, 16, 0, 0), TimeZoneInformation.Convert(Eastern, Paris, new DateTime(2024, 1, 15, 10, 0, 0)));
+            Assert.Equal(Eastern.DisplayName, Eastern.GetTimeZoneName(new DateTime(2024, 7, 1, 10, 0, 0)));
+            Assert.Equal(Eastern.DisplayName, Eastern.GetTimeZoneName(new DateTime(2024, 1, 15, 10, 0, 0)));
         }
 
         [Fact]
@@ -58,6 +60,11 @@ namespace DalviVio.My.Tests
             Assert.Equal(new DateTime(2025, 3, 30, 2, 0, 0), Paris.GetDaylightDateTime(2025));
             Assert.True(Paris.IsDaylightSavingTime(new DateTime(2024, 10, 27, 1, 0, 0)));
             Assert.False(Paris.IsDaylightSavingTime(new DateTime(2024, 10, 27, 4, 0, 0)));
+
+            // The last Sunday of December is found in the same year.
+            var lastOfDecember = new TimeZoneInformation("<TimeZone Id=\"99\" Name=\"December\"><Bias>0</Bias><StandardTime><Bias>0</Bias><Date><Month>3</Month><Day>1</Day><Hour>2</Hour></Date></StandardTime>" +
+                "<DaylightTime><Bias>-60</Bias><Date><Month>12</Month><Day>5</Day><Hour>2</Hour></Date></DaylightTime></TimeZone>");
+            Assert.Equal(new DateTime(2024, 12, 29, 2, 0, 0), lastOfDecember.GetDaylightDateTime(2024));
         }
 
         [Fact]

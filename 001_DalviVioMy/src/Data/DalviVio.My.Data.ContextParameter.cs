@@ -87,7 +87,8 @@ namespace DalviVio.My.Data
 
 			if (Type == typeof(DateTime))
 			{
-				return (Value != null) && (Value is DateTime || ((DateTime?)Value).HasValue);
+				// A date stored as a parsable string also counts as having a value.
+				return (Value != null) && (Value is DateTime || DateTime.TryParse(Value.ToString(), out _));
 			}
 
 			if (Type == typeof(String))

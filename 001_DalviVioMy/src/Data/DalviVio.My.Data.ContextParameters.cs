@@ -638,7 +638,7 @@ namespace DalviVio.My.Data
 				currentRow["dataType"] = "DATETIME";
 				if (currentParameter.HasValue)
 				{
-					currentRow["dateTimeValue"] = (DateTime)currentParameter.Value;
+					currentRow["dateTimeValue"] = Convert.ToDateTime(currentParameter.Value);
 				}
 			}
 			else if (currentParameter.Type == typeof(double))

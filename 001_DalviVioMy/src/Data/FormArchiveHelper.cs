@@ -297,12 +297,10 @@ namespace DalviVio.My.Data
                                         throw new Exception("Unable to populate the form_archive with the data.");
                                     }
                                 }
-                                else if (!PopulateAndFormatFormArchive(processInstanceId, activityInstanceId,
-                                    formArchive,
-                                    filteredContext, userLanguage, portalUrl))
+                                else
                                 {
                                     // Used when the live form has no Section divs: the section is
-                                    // appended to the body, and population is retried once.
+                                    // appended to the body, then populated.
                                     formArchive.DocumentNode.SelectSingleNode("//body").AppendChild(section);
                                     if (!PopulateAndFormatFormArchive(processInstanceId, activityInstanceId,
                                             formArchive,
@@ -464,7 +462,7 @@ namespace DalviVio.My.Data
 
                         case "input":
                             // node is a input, set its value
-                            if (node.Attributes["type"].Value.ToLower() == "file" &&
+                            if (node.GetAttributeValue("type", "text").ToLower() == "file" &&
                                 param != null && param.Type == typeof(ContextFileReference))
                             {
                                 // a file link goes here; if there is no value, we keep the upload data form
@@ -565,10 +563,10 @@ namespace DalviVio.My.Data
                             if (value != "" && param != null)
                             {
                                 var checkBoxNodes =
-                                    node.SelectNodes("//input[contains(@name,'" + param.Name + "')]");
-                                // SelectNodes returns null when nothing matches, so Count assumes
-                                // at least one input exists.
-                                if (checkBoxNodes.Count > 0)
+                                    node.SelectNodes(".//input[contains(@name,'" + param.Name + "')]");
+                                // Only the table's own inputs; SelectNodes returns null when
+                                // nothing matches.
+                                if (checkBoxNodes != null && checkBoxNodes.Count > 0)
                                 {
                                     foreach (var checkBox in checkBoxNodes)
                                     {
@@ -663,7 +661,7 @@ namespace DalviVio.My.Data
                                 break;
 
                             case "input":
-                                if (node.Attributes["type"].Value.ToLower() == "file" &&
+                                if (node.GetAttributeValue("type", "text").ToLower() == "file" &&
                                     param.Type == typeof(ContextFileReference))
                                 {
                                     // We can't disable file input, so we're going to replace it by a hyperlink to download the file.
@@ -719,8 +717,8 @@ namespace DalviVio.My.Data
 
                             case "table":
                                 var checkBoxNodes =
-                                    node.SelectNodes("//input[contains(@name,'" + param.Name + "')]");
-                                if (checkBoxNodes.Count > 0)
+                                    node.SelectNodes(".//input[contains(@name,'" + param.Name + "')]");
+                                if (checkBoxNodes != null && checkBoxNodes.Count > 0)
                                 {
                                     foreach (var checkBox in checkBoxNodes)
                                     {

@@ -60,9 +60,9 @@ namespace DalviVio.My.Data
                     }
                         
                 }
-                catch
+                catch (Exception exception)
                 {
-                    throw new InvalidOperationException("Unable to read form data xml file");
+                    throw new InvalidOperationException("Unable to read form data xml file", exception);
                 }
 
                 // editing formData context

@@ -252,10 +252,9 @@ namespace DalviVio.My.Diagnostics
             {
                 case string x:
                     {
-                        // Line breaks of any style become the two characters \n so each event
-                        // stays on one line.
-                        x = Regex.Replace(x, @"\r\n?|\n", @"\n");
-                        // Only quotes are escaped; backslashes pass through unchanged.
+                        // Backslashes are escaped, then line breaks of any style become the two
+                        // characters \n so each event stays on one line, then quotes are escaped.
+                        x = Regex.Replace(x.Replace("\\", "\\\\"), @"\r\n?|\n", @"\n");
                         return "\"" + x.Replace("\"", "\\\"") + "\"";
                     }
 
@@ -470,7 +469,7 @@ namespace DalviVio.My.Diagnostics
                             // inserted unquoted.
                             if (!objectString.StartsWith("{ \""))
                             {
-                                return "\"" + objectString + "\"";
+                                return GetTrace(objectString);
                             }
 
                             return objectString ?? "";

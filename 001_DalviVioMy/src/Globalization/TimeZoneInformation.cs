@@ -115,8 +115,9 @@ namespace DalviVio.My.Globalization
             if (timeZoneNode.Attributes?["Name"] != null)
             {
                 this.DisplayName = timeZoneNode.Attributes["Name"].Value;
-                // Name fills both the display name and the standard name.
+                // Name fills the display name, the standard name and the daylight name.
                 this.nativeStructure.StandardName = timeZoneNode.Attributes["Name"].Value;
+                this.nativeStructure.DaylightName = timeZoneNode.Attributes["Name"].Value;
             }
 
             XmlNode biasNode = timeZoneNode.SelectSingleNode("Bias");
@@ -449,7 +450,7 @@ namespace DalviVio.My.Globalization
                 // next month. Example: November 1, 2024 is a Friday, so Sunday is 5 days back, on
                 // October 27. If that first day already falls on the target weekday, it steps back
                 // a full 7 days.
-                result = new DateTime(year, changeTime.Month + 1, 1, changeTime.Hour, 0, 0);
+                result = new DateTime(year, changeTime.Month, 1, changeTime.Hour, 0, 0).AddMonths(1);
                 result = ((short)result.DayOfWeek > changeTime.DayOfWeek) ? result.AddDays(-((int)result.DayOfWeek - changeTime.DayOfWeek)) : result.AddDays(-(7 - (changeTime.DayOfWeek - (int)result.DayOfWeek)));
             }
 

@@ -515,7 +515,8 @@ namespace DalviVio.My.Integration
             }
 
             DateTime dateTimeValue;
-            if (columnType == typeof(DateTime) && !DateTime.TryParse(filterValue1, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out dateTimeValue))
+            if (columnType == typeof(DateTime) && (!DateTime.TryParse(filterValue1, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out dateTimeValue) ||
+                !DateTime.TryParse(filterValue2, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out dateTimeValue)))
                 throw new ArgumentException("Filter value is not supported by the column data type.");
 
         }
@@ -820,7 +821,16 @@ namespace DalviVio.My.Integration
 
             // Read database
             DataSet wflistDataSet = new DataSet();
-            dataBaseDataAdapter.Fill(wflistDataSet);
+            try
+            {
+                dataBaseDataAdapter.Fill(wflistDataSet);
+            }
+            finally
+            {
+                dataBaseDataAdapter.Dispose();
+                dataBaseCommand.Dispose();
+                dataBaseConnection.Dispose();
+            }
 
             return wflistDataSet;
         }

@@ -159,14 +159,19 @@ namespace DalviVio.My.Web.UI.WebForms {
                   new KeyValuePair<string, object>(nameof(newId), newId), 
                   new KeyValuePair<string, object>(nameof(otherSignatures), otherSignatures)});
       __wfgTraceMethod.TraceEnter();
+      // The new signature is made on the document without its signatures, which are then checked and appended.
       var doc = new XmlDocument();
-      doc.LoadXml(this.xmlDoc.OuterXml);
+      doc.LoadXml(this.GetXmlWithoutSignature().OuterXml);
       doc = this.CreateNewXmlSignature(newId, doc);
 
       foreach (XmlNode sig in otherSignatures) {
         SignedXml xmlsig_verify = new SignedXml(doc);
         try {
           xmlsig_verify.LoadXml((XmlElement)sig);
+          if (!this.IsXmlSignatureValid((XmlElement)sig)) {
+            __wfgTraceMethod.TraceReturnValue(null);
+            return null;
+          }
           XmlElement sigelem = xmlsig_verify.GetXml();
           sigelem.SetAttribute("Id", sig.Attributes["Id"].Value);
           doc.DocumentElement.AppendChild(sigelem);
@@ -227,6 +232,7 @@ namespace DalviVio.My.Web.UI.WebForms {
       signedXml.KeyInfo = keyInfo;
       signedXml.ComputeSignature();
       XmlElement xmlDigitalSignature = signedXml.GetXml();
+      rsa.Dispose();
       xmlDigitalSignature.SetAttribute("Id", newId);
       doc.DocumentElement.AppendChild(xmlDigitalSignature);
 
@@ -300,7 +306,7 @@ namespace DalviVio.My.Web.UI.WebForms {
 
       int i = 0;
 
-      while (i < signatures.Count && signatures[i].Attributes["Id"].Value != id) {
+      while (i < signatures.Count && signatures[i].Attributes["Id"]?.Value != id) {
         i++;
       }
 
@@ -347,16 +353,17 @@ namespace DalviVio.My.Web.UI.WebForms {
       TraceMethod __wfgTraceMethod = this.GetTrace("GetXmlWithoutSignature", new List<KeyValuePair<string, object>>());
       __wfgTraceMethod.TraceEnter();
 
-      XmlDocument cloneWithoutSignature = this.xmlDoc;
+      XmlDocument original = this.xmlDoc;
 
-      var clone = new XmlDocument();
-      clone.LoadXml(cloneWithoutSignature.OuterXml);
+      var cloneWithoutSignature = new XmlDocument();
+      cloneWithoutSignature.LoadXml(original.OuterXml);
+      this.xmlDoc = cloneWithoutSignature;
 
       foreach (XmlNode sig in this.SelectSignatures()) {
         cloneWithoutSignature.DocumentElement.RemoveChild(sig);
       }
 
-      this.xmlDoc = clone;
+      this.xmlDoc = original;
 
       __wfgTraceMethod.TraceReturnValue(cloneWithoutSignature);
       return cloneWithoutSignature;
