@@ -2388,8 +2388,7 @@ namespace DalviVio.My.Web.UI.WebControls
         /// </summary>
         private string GetPathInApplicationData(string path)
         {
-            string applicationDataPath = Path.GetFullPath(this.GetApplicationDataPath().Replace('\\', Path.DirectorySeparatorChar)).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            if (!Path.GetFullPath(path.Replace('\\', Path.DirectorySeparatorChar)).StartsWith(applicationDataPath, StringComparison.OrdinalIgnoreCase))
+            if (!IOUtils.IsPathInFolder(path, this.GetApplicationDataPath()))
             {
                 throw new UnauthorizedAccessException("WorkflowFileUpload can't use a path outside the application data path.");
             }

@@ -1,3 +1,6 @@
+using System;
+using System.IO;
+
 namespace DalviVio.My.Web.UI.WebControls.Utils
 {
     class IOUtils
@@ -30,6 +33,15 @@ namespace DalviVio.My.Web.UI.WebControls.Utils
             }
 
             return fileSizeInfo;
+        }
+
+        /// <summary>
+        /// Whether a path, with either separator, stands inside a folder (letter case ignored, as on Windows).
+        /// </summary>
+        public static bool IsPathInFolder(string path, string folder)
+        {
+            string root = Path.GetFullPath(folder.Replace('\\', Path.DirectorySeparatorChar)).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            return Path.GetFullPath(path.Replace('\\', Path.DirectorySeparatorChar)).StartsWith(root, StringComparison.OrdinalIgnoreCase);
         }
 
         #endregion

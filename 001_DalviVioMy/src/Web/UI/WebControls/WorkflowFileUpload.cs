@@ -2027,8 +2027,7 @@ namespace DalviVio.My.Web.UI.WebControls
             });
             traceMethod.TraceEnter();
 
-            string applicationDataPath = Path.GetFullPath(GetApplicationDataPath().Replace('\\', Path.DirectorySeparatorChar)).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            if (!Path.GetFullPath(path.Replace('\\', Path.DirectorySeparatorChar)).StartsWith(applicationDataPath, StringComparison.OrdinalIgnoreCase))
+            if (!IOUtils.IsPathInFolder(path, GetApplicationDataPath()))
             {
                 var exception = new UnauthorizedAccessException("WorkflowFileUpload can't use a path outside the application data path.");
                 traceMethod.TraceThrow(exception);

@@ -1,9 +1,9 @@
 using System;
 using System.Configuration;
 using System.Data;
-using System.IO;
 using System.Web.UI;
 using DalviVio.My.Web.UI.WebControls.Security;
+using DalviVio.My.Web.UI.WebControls.Utils;
 
 namespace DalviVio.My.Web.UI.WebForms
 {
@@ -89,8 +89,7 @@ namespace DalviVio.My.Web.UI.WebForms
                 path = applicationDataPath + CryptographyHelper.Decode(path, ConfigurationManager.AppSettings.Get("ApplicationSecurityEncryptionKey")).Replace("/", "\\");
             }
 
-            string root = Path.GetFullPath(applicationDataPath.Replace('\\', Path.DirectorySeparatorChar)).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            if (!Path.GetFullPath(path.Replace('\\', Path.DirectorySeparatorChar)).StartsWith(root, StringComparison.OrdinalIgnoreCase))
+            if (!IOUtils.IsPathInFolder(path, applicationDataPath))
             {
                 throw new UnauthorizedAccessException("The posted " + field + " is outside the application data path.");
             }
