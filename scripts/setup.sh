@@ -17,6 +17,6 @@ for i in $(seq 30); do pg_isready -q -h localhost && break; sleep 1; done
 psql_admin() { runuser -u postgres -- psql -q -v ON_ERROR_STOP=1 "$@"; }
 psql_admin -c "DO \$\$BEGIN IF NOT EXISTS (SELECT FROM pg_roles WHERE rolname = 'dalviviomy') THEN CREATE ROLE dalviviomy LOGIN PASSWORD 'dalviviomy'; END IF; END\$\$;"
 psql_admin -c "DROP DATABASE IF EXISTS dalviviomy WITH (FORCE);" -c "CREATE DATABASE dalviviomy OWNER dalviviomy;"
-PGPASSWORD=dalviviomy psql -q -v ON_ERROR_STOP=1 -h localhost -U dalviviomy -d dalviviomy -f 001_DalviVioMy/sql/globallists.sql
+PGPASSWORD=dalviviomy psql -q -v ON_ERROR_STOP=1 -h localhost -U dalviviomy -d dalviviomy -f DalviVio.My/sql/globallists.sql
 
 dotnet build -nologo -v q example/DalviVio.My.Example.csproj

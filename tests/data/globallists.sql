@@ -1,4 +1,4 @@
--- The tests' own global lists (ids 100 and up), loaded over 001_DalviVioMy/sql/globallists.sql.
+-- The tests' own global lists (ids 100 and up), loaded over DalviVio.My/sql/globallists.sql.
 INSERT INTO wfparticipant VALUES (100, 'Tests');
 INSERT INTO users VALUES (100, 'tester');
 
