@@ -267,7 +267,7 @@ namespace DalviVio.My.Data
 			get
 			{
 				// An unknown name throws KeyNotFoundException.
-				return (ContextParameter)contextParameters[contextParameterName];
+				return contextParameters[contextParameterName];
 			}
 		}
 
@@ -461,7 +461,7 @@ namespace DalviVio.My.Data
 
 
 		/// <summary>
-		/// Updates the current context for one ContexParameter having specified index.
+		/// Updates the current context for one ContextParameter having specified index.
 		/// </summary>
 		public void Update(int index)
 		{
@@ -471,7 +471,7 @@ namespace DalviVio.My.Data
 
 
 		/// <summary>
-		/// Updates the current context for one ContexParameter having specified name.
+		/// Updates the current context for one ContextParameter having specified name.
 		/// </summary>
 		public void Update(String name)
 		{

@@ -71,7 +71,7 @@ namespace DalviVio.My.Data
                 case "Date":
                 case "DateTime":
                     // DBNull values and parameters not typed as DateTime skip the date formatting
-                    // and fall through to the plain ToString at line 88.
+                    // and fall through to the plain ToString below.
                     if (param.Type == typeof(DateTime) && param.Value?.GetType().Name != "DBNull")
                     {
                         try
@@ -86,11 +86,10 @@ namespace DalviVio.My.Data
                                 // only a real one-letter pattern such as "d" or "g" reaches
                                 // ToString(format). Values are converted to local time before
                                 // formatting.
-                                var date = !fieldformat.Equals("e")
+                                value = !fieldformat.Equals("e")
                                     ? ((DateTime)param.Value).ToLocalTime()
                                         .ToString(fieldformat, userCulture.DateTimeFormat)
                                     : ((DateTime)param.Value).ToLocalTime().ToString(userCulture.DateTimeFormat);
-                                value = date;
                             }
 
                             // Leaves the switch only after a date was formatted. An
@@ -398,9 +397,9 @@ namespace DalviVio.My.Data
                     // [WF-7597] format (usefull for date)
                     var fieldformat = node.GetAttributeValue("fieldformat", "none");
                     // The attribute always has at least four characters, and the default "none"
-                    // gives "e". That is how line 73 spots a missing format and falls back to the
-                    // culture's general date pattern. For example, a value of "fmt:d" keeps only
-                    // "d".
+                    // gives "e". That is how FormatParameterForFormArchive spots a missing format and
+                    // falls back to the culture's general date pattern. For example, a value of
+                    // "fmt:d" keeps only "d".
                     fieldformat = fieldformat.Substring(3, 1);
                     // String containing the node value according to current user culture
                     var value = "";

@@ -23,7 +23,7 @@ namespace DalviVio.My.Data
             var formDataXmlContextFileReference = (ContextFileReference)actionContext["FORM_DATA"].Value;
 
             DataSet formData = new DataSet();
-            string formDataString;
+            string formDataFilePath;
             // With no existing file, the form data is built only from the context and the
             // column-merge steps are skipped.
             if (formDataXmlContextFileReference.Path == null)
@@ -40,7 +40,7 @@ namespace DalviVio.My.Data
                     throw new InvalidOperationException("Unable to generate form data temporary folder.");
                 }
                 // File names use a new GUID, so every call writes a distinct file.
-                formDataString = formFolderPath + @"\" + Guid.NewGuid().ToString() + ".xml";
+                formDataFilePath = formFolderPath + @"\" + Guid.NewGuid().ToString() + ".xml";
             }
             else
             {
@@ -143,7 +143,7 @@ namespace DalviVio.My.Data
                     throw new InvalidOperationException("Unable to generate form data temporary folder.");
                 }
                 // The new file keeps the source file's extension.
-                formDataString = formFolderPath + @"\" + Guid.NewGuid().ToString() + Path.GetExtension(formDataXmlContextFileReference.Path);
+                formDataFilePath = formFolderPath + @"\" + Guid.NewGuid().ToString() + Path.GetExtension(formDataXmlContextFileReference.Path);
             }
                         
             // write formData to temporary file
@@ -151,10 +151,10 @@ namespace DalviVio.My.Data
             {
                 // The schema is written along with data so column types, including UTC DateTime
                 // mode, survive a reread.
-                formData.WriteXml(formDataString, XmlWriteMode.WriteSchema);
+                formData.WriteXml(formDataFilePath, XmlWriteMode.WriteSchema);
 
                 // write into context, formData xml
-                var formDataFileContextFileReference = GetFormDataFileContextFileReference(formDataString);
+                var formDataFileContextFileReference = GetFormDataFileContextFileReference(formDataFilePath);
 
                 // The context is only repointed after the file is written successfully.
                 actionContext["FORM_DATA"].Value = formDataFileContextFileReference;

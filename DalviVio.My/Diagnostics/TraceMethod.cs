@@ -370,10 +370,8 @@ namespace DalviVio.My.Diagnostics
                         break;
                     }
 
-                case DataRow x:
+                case DataRow dataRow:
                     {
-                        var dataRow = x;
-
                         var traceList = new List<string>();
 
                         // Each column value is read by name and rendered recursively.

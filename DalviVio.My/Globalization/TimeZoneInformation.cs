@@ -20,7 +20,7 @@ namespace DalviVio.My.Globalization
         private TimeZoneStructure nativeStructure;
 
         /// <summary>
-        /// Gets oe sets the time zone identifier.
+        /// Gets or sets the time zone identifier.
         /// </summary>
         /// <value>
         /// The time zone identifier.
@@ -153,11 +153,11 @@ namespace DalviVio.My.Globalization
                     // constructor throws. Day is later read as a week ordinal (1 to 4, or 5 for
                     // last), not as a calendar day.
                     int month = int.Parse(standardDateNode.SelectSingleNode("Month")?.InnerText);
-                    int weekday = int.Parse(standardDateNode.SelectSingleNode("Day")?.InnerText);
+                    int week = int.Parse(standardDateNode.SelectSingleNode("Day")?.InnerText);
                     XmlNode standardTimeHour = standardDateNode.SelectSingleNode("Hour");
                     // A missing Hour means midnight.
                     int hour = int.Parse(standardTimeHour == null ? "0" : standardTimeHour.InnerText);
-                    this.nativeStructure.StandardDate = SystemTime.FromDateTime(new DateTime(DateTime.Now.Year, month, weekday, hour, 0, 0));
+                    this.nativeStructure.StandardDate = SystemTime.FromDateTime(new DateTime(DateTime.Now.Year, month, week, hour, 0, 0));
                 }
             }
 
@@ -175,10 +175,10 @@ namespace DalviVio.My.Globalization
             // Same rules as the standard date: Month and Day are required, Hour defaults to 0, and
             // the year is the current one.
             int daylightMonth = int.Parse(daylightDateNode.SelectSingleNode("Month")?.InnerText);
-            int daylightWeekday = int.Parse(daylightDateNode.SelectSingleNode("Day")?.InnerText);
+            int daylightWeek = int.Parse(daylightDateNode.SelectSingleNode("Day")?.InnerText);
             XmlNode daylightTimeHour = daylightDateNode.SelectSingleNode("Hour");
             int daylightHour = int.Parse(daylightTimeHour == null ? "0" : daylightTimeHour.InnerText);
-            this.nativeStructure.DaylightDate = SystemTime.FromDateTime(new DateTime(DateTime.Now.Year, daylightMonth, daylightWeekday, daylightHour, 0, 0));
+            this.nativeStructure.DaylightDate = SystemTime.FromDateTime(new DateTime(DateTime.Now.Year, daylightMonth, daylightWeek, daylightHour, 0, 0));
         }
 
         /// <summary>

@@ -81,7 +81,7 @@ namespace DalviVio.My.Integration
         /// </summary>
         public string DataBindProviderName { get; set; }
         /// <summary>
-        /// Selec command for databind table
+        /// Select command for databind table
         /// </summary>
         public string DataBindSelectCommand { get; set; }
 

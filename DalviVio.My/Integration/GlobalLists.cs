@@ -345,7 +345,7 @@ namespace DalviVio.My.Integration
         
         private static DataTable FilterDataTable(DataTable dataTable, string filterColumnName, string sFilterComparison, string filterValue1, string filterValue2)
         {
-            string filterStatement, filterValue1Text, filterValue2Statement;
+            string filterStatement, filterValue1Text, comparisonStatement;
             string filterValue2Text = null;
 
             // Check if filterColumnName is null
@@ -356,7 +356,7 @@ namespace DalviVio.My.Integration
             if (sFilterComparison == null)
                 throw new ArgumentNullException("sFilterComparison");
 
-            // Check if comparison operators are supported and build an ComparisonsOperators
+            // Check if comparison operators are supported and build a ComparisonOperators
             Data.ComparisonOperators filterComparison;
             try
             {
@@ -445,7 +445,7 @@ namespace DalviVio.My.Integration
             // Transform the filterComparison in a filter statement such as "< {0}" or "= {0}"
             try
             {
-                filterValue2Statement = Enums.EnumsHelper.GetEnumLiteral(filterComparison);
+                comparisonStatement = Enums.EnumsHelper.GetEnumLiteral(filterComparison);
             }
             catch (Exception)
             {
@@ -455,7 +455,7 @@ namespace DalviVio.My.Integration
             // Build the filter statement, differ between two filter value operators and one filter value operators
             if (filterComparison == Data.ComparisonOperators.In || filterComparison == Data.ComparisonOperators.NotIn)
             {
-                filterStatement = "[" + ParseSpecialsChars(filterColumnName) + "] " + string.Format(filterValue2Statement, filterValue1Text);
+                filterStatement = "[" + ParseSpecialsChars(filterColumnName) + "] " + string.Format(comparisonStatement, filterValue1Text);
             }
             else if (filterComparison == Data.ComparisonOperators.Between)
             {
@@ -463,7 +463,7 @@ namespace DalviVio.My.Integration
             }
             else
             {
-                filterStatement = string.Format(filterValue2Statement, filterValue1Text, filterValue2Text);
+                filterStatement = string.Format(comparisonStatement, filterValue1Text, filterValue2Text);
                 filterStatement = "[" + ParseSpecialsChars(filterColumnName) + "] " + filterStatement;
             }
 
@@ -772,8 +772,8 @@ namespace DalviVio.My.Integration
 
             try
             {
-                connectionString = ConnectionDataCollection[connectionName][0];
-                providerName = ConnectionDataCollection[connectionName][1];
+                providerName = ConnectionDataCollection[connectionName][0];
+                connectionString = ConnectionDataCollection[connectionName][1];
 
             }
             catch
@@ -781,7 +781,7 @@ namespace DalviVio.My.Integration
                 throw new BusinessRuleException(BusinessRules.CouldNotLoadProviderNameOrConnectionString);
             }
 
-            return ConnectToDataBase(providerName, connectionString, selectCommand);
+            return ConnectToDataBase(connectionString, providerName, selectCommand);
         }
 
         private static DataSet ConnectToDataBase(string connectionString, string providerName, string selectCommand)

@@ -122,9 +122,9 @@ namespace DalviVio.My.Web.UI.WebForms {
     }
     
     /// <summary>
-    /// Remove all key with the key redord starting with the key parameter.
+    /// Remove all key with the key record starting with the key parameter.
     /// </summary>
-    /// <param name="keyStartsWith">Key redord starting with this parameter.</param>
+    /// <param name="keyStartsWith">Key record starting with this parameter.</param>
     public void RemoveAllKeysStartingWith(string keyStartsWith) {
       TraceMethod __wfgTraceMethod = this.GetTrace("RemoveAllKeysStartingWith", new List<KeyValuePair<string, object>>() {
                   new KeyValuePair<string, object>(nameof(keyStartsWith), keyStartsWith)});
