@@ -2308,11 +2308,10 @@ namespace DalviVio.My.Web.UI.WebControls
 
         private List<string> setExtensions(string extensions)
         {
-            Regex virg = new Regex(@"[,]");
-            string[] tmp = extensions.Split(new char[1] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] splitExtensions = extensions.Split(new char[1] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             List<string> list = new List<string>();
 
-            foreach (string s in tmp)
+            foreach (string s in splitExtensions)
             {
                 list.Add(s.Trim());
             }

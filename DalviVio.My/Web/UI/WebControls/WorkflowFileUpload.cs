@@ -2062,9 +2062,9 @@ namespace DalviVio.My.Web.UI.WebControls
             });
             traceMethod.TraceEnter();
 
-            var dotVoid = extensions.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+            var splitExtensions = extensions.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             List<string> list = new List<string>();
-            foreach (string s in dotVoid)
+            foreach (string s in splitExtensions)
             {
                 list.Add(s.Trim());
             }
