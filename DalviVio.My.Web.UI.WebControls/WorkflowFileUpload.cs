@@ -1761,18 +1761,18 @@ namespace DalviVio.My.Web.UI.WebControls
 
         private string getQueryParameterValue(string query, string queryParameter)
         {
-            string queryparameterp = "&" + queryParameter + "=";
+            string lookFor = "&" + queryParameter + "=";
             string currentQueryParameter = null;
 
-            int startPos = query.IndexOf(queryparameterp);
+            int startPos = query.IndexOf(lookFor);
             if (startPos == -1)
             {
-                queryparameterp = "?" + queryParameter + "=";
-                startPos = query.IndexOf(queryparameterp);
+                lookFor = "?" + queryParameter + "=";
+                startPos = query.IndexOf(lookFor);
             }
             if (startPos > -1)
             {
-                string val = query.Substring(startPos + queryparameterp.Length);
+                string val = query.Substring(startPos + lookFor.Length);
                 if (val.IndexOf("&") > -1)
                 {
                     currentQueryParameter = val.Substring(0, val.IndexOf("&"));
@@ -2113,8 +2113,8 @@ namespace DalviVio.My.Web.UI.WebControls
                             Directory.CreateDirectory(path);
                         }
                         file.CopyTo(path + "\\" + this.stateBag.fileName, true);
-                        var _file = new FileInfo(path + "\\" + this.stateBag.fileName);
-                        this.stateBag.fileSizeInfo = IOUtils.FormatFileSize(Convert.ToDouble(_file.Length));
+                        var savedFileInfo = new FileInfo(path + "\\" + this.stateBag.fileName);
+                        this.stateBag.fileSizeInfo = IOUtils.FormatFileSize(Convert.ToDouble(savedFileInfo.Length));
 
                         this.stateBag.displayMode = DisplayModes.Display;
                     }

@@ -90,11 +90,7 @@ namespace DalviVio.My.Web.UI.WebControls.Security
 
         public static string Encode(string originalValue, string privateKey)
         {
-
-            string encoded = null;
-
-            encoded = Convert.ToBase64String(Encoding.Unicode.GetBytes(originalValue));
-            return encoded;
+            return Convert.ToBase64String(Encoding.Unicode.GetBytes(originalValue));
         }
 
 
@@ -106,7 +102,7 @@ namespace DalviVio.My.Web.UI.WebControls.Security
 
 
         /// <summary>
-        /// Encrypt a valiue using the 'encode to SHA256' method
+        /// Encrypt a value using the 'encode to SHA256' method
         /// </summary>
         public static string EncryptSHA256(string password)
         {
@@ -132,8 +128,7 @@ namespace DalviVio.My.Web.UI.WebControls.Security
             byte[] salt = new byte[32];
 
             rg.GetBytes(salt); // The array is now filled with cryptographically strong random bytes.
-            string saltString = Convert.ToBase64String(salt);
-            return saltString;
+            return Convert.ToBase64String(salt);
         }
     }
 }
